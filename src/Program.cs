@@ -48,7 +48,7 @@ internal class Program
         builder.Logging.ClearProviders();                                          // keine Konsolen-Logflut
         var app = builder.Build();
 
-        var res = new Dictionary<string, byte[]>();
+        var res = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>();
         byte[] RES(string n)
         {
             if (res.TryGetValue(n, out var b)) return b;
@@ -114,10 +114,21 @@ internal class Program
         var proxyHttp = new System.Net.Http.HttpClient(new HttpClientHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5 });
         proxyHttp.Timeout = TimeSpan.FromSeconds(10);
         proxyHttp.DefaultRequestHeaders.UserAgent.ParseAdd("DsServer/" + version);
+        // Für andere Geräte keine Verbindung zu Adressen dieses Rechners (Loopback, 0.0.0.0, Link-Local), auch nach Umleitungen.
+        var proxyRemote = new System.Net.Http.HttpClient(new SocketsHttpHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5, ConnectCallback = async (ctx, ct) =>
+        {
+            var ips = (await Dns.GetHostAddressesAsync(ctx.DnsEndPoint.Host, ct)).Select(a => a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a).ToArray();
+            if (ips.Any(a => IPAddress.IsLoopback(a) || a.IsIPv6LinkLocal || a.Equals(IPAddress.IPv6Any) || a.GetAddressBytes() is [0, _, _, _] or [169, 254, _, _]))
+                throw new ArgumentException("Adresse nicht erlaubt");
+            var s = new Socket(SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+            try { await s.ConnectAsync(ips, ctx.DnsEndPoint.Port, ct); return new NetworkStream(s, true); }
+            catch { s.Dispose(); throw; }
+        } }) { Timeout = proxyHttp.Timeout };
+        proxyRemote.DefaultRequestHeaders.UserAgent.ParseAdd("DsServer/" + version);
         app.MapGet("/api/local/proxy", async (HttpContext c, string? url) =>
         {
             if (url == null || !(url.StartsWith("http://") || url.StartsWith("https://"))) throw new ArgumentException("Nur http(s)-Adressen erlaubt");
-            using var resp = await proxyHttp.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+            using var resp = await (IsLocalDevice(c) ? proxyHttp : proxyRemote).GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
             using var src = await resp.Content.ReadAsStreamAsync();
             var ms = new MemoryStream(); var buf = new byte[16384]; int r;
             while ((r = await src.ReadAsync(buf)) > 0) { ms.Write(buf, 0, r); if (ms.Length > 3_000_000) throw new ArgumentException("Antwort zu groß"); }
@@ -213,10 +224,14 @@ internal class Program
                 using var udp = new UdpClient(new IPEndPoint(IPAddress.Any, 8081)) { EnableBroadcast = true };
                 while (true)
                 {
-                    var rec = await udp.ReceiveAsync();
-                    if (Encoding.UTF8.GetString(rec.Buffer).Trim() != "DS_DISCOVER") continue;
-                    var resp = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { name = store.Name, port }));
-                    await udp.SendAsync(resp, resp.Length, rec.RemoteEndPoint);
+                    try
+                    {
+                        var rec = await udp.ReceiveAsync();
+                        if (Encoding.UTF8.GetString(rec.Buffer).Trim() != "DS_DISCOVER") continue;
+                        var resp = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { name = store.Name, port }));
+                        await udp.SendAsync(resp, resp.Length, rec.RemoteEndPoint);
+                    }
+                    catch (SocketException) { }   // einzelner Empfangs-/Sendefehler (z. B. Verbindung zurückgesetzt): weiter suchen
                 }
             }
             catch (Exception e) { Console.WriteLine($"  Hinweis: Netzwerksuche (UDP 8081) nicht verfügbar: {e.Message}"); }

@@ -71,7 +71,7 @@ public class Store
     {
         get => _cfg["name"]?.GetValue<string>() ?? "DS-Webserver";
         // Names longer than 60 characters are cut to the first 60.
-        set { _cfg["name"] = value.Length > 60 ? value[..60] : value; SaveCfg(); }
+        set { lock (_lock) { _cfg["name"] = value.Length > 60 ? value[..60] : value; SaveCfg(); } }
     }
 
     public long FreeBytes
@@ -97,8 +97,7 @@ public class Store
         // throw.
         if (rot is not (0 or 90 or 180 or 270))
             throw new ArgumentException("rotation muss 0, 90, 180 oder 270 sein");
-        _cfg["settings"] = o.DeepClone();
-        SaveCfg();
+        lock (_lock) { _cfg["settings"] = o.DeepClone(); SaveCfg(); }
         return o;
     }
 
@@ -115,15 +114,14 @@ public class Store
 
     public void SetAlert(JsonObject? a)
     {
-        _cfg["alert"] = a?.DeepClone();
-        SaveCfg();
+        lock (_lock) { _cfg["alert"] = a?.DeepClone(); SaveCfg(); }
     }
 
     /// <summary>Zeitstempel des zuletzt angestoßenen Neuladens.</summary>
     public long ReloadToken
     {
         get => _cfg["reload"]?.GetValue<long>() ?? 0;
-        set { _cfg["reload"] = value; SaveCfg(); }
+        set { lock (_lock) { _cfg["reload"] = value; SaveCfg(); } }
     }
     public JsonObject Playlist()
     {

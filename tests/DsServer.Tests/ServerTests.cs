@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -127,6 +128,20 @@ public class ServerTests : IClassFixture<Server>
         Assert.Equal("application/json", r.Content.Headers.ContentType!.MediaType);
         Assert.Contains("\"Foyer\"", await r.Content.ReadAsStringAsync());
         await Json("GET", "/api/local/proxy?url=ftp://127.0.0.1/x", code: HttpStatusCode.BadRequest);
+
+        // Ein anderes Gerät (Absender: Nicht-Loopback-Adresse dieses Rechners) erreicht über den Proxy keine Adresse dieses Rechners.
+        var lan = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+            .First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        using var other = new HttpClient(new SocketsHttpHandler { ConnectCallback = async (ctx, ct) =>
+        {
+            var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            s.Bind(new IPEndPoint(lan, 0));
+            await s.ConnectAsync(IPAddress.Loopback, _s.Port, ct);
+            return new NetworkStream(s, true);
+        } });
+        var leak = await other.GetAsync($"http://127.0.0.1:{_s.Port}/api/local/proxy?url=" + Uri.EscapeDataString($"http://127.0.0.1:{_s.Port}/api/local/info"));
+        Assert.Equal(HttpStatusCode.InternalServerError, leak.StatusCode);
+        Assert.DoesNotContain(_s.Key, await leak.Content.ReadAsStringAsync());
     }
 
     [Fact]
