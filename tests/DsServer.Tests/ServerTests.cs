@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -130,8 +129,7 @@ public class ServerTests : IClassFixture<Server>
         await Json("GET", "/api/local/proxy?url=ftp://127.0.0.1/x", code: HttpStatusCode.BadRequest);
 
         // Ein anderes Gerät (Absender: Nicht-Loopback-Adresse dieses Rechners) erreicht über den Proxy keine Adresse dieses Rechners.
-        var lan = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
-            .First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        var lan = IPAddress.Parse((await Json("GET", "/api/status"))["ip"]!.ToString());
         using var other = new HttpClient(new SocketsHttpHandler { ConnectCallback = async (ctx, ct) =>
         {
             var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
