@@ -59,7 +59,7 @@ internal class Program
         }
         bool Auth(HttpContext c) => c.Request.Headers["X-Api-Key"].ToString() == store.Key;
 
-        // --- einheitliche Fehlerbehandlung (#6): Body-/JSON-/Schreibfehler -> 400/500 JSON ---
+        // --- einheitliche Fehlerbehandlung: Body-/JSON-/Schreibfehler -> 400/500 JSON ---
         app.Use(async (c, next) =>
         {
             try { await next(); }
@@ -105,12 +105,12 @@ internal class Program
         });
         app.MapPost("/api/local/played", async (HttpContext c) =>
         {
-            var n = await ReadJsonBody(c);                                   // #5: ungültiges JSON -> 400 statt 500
+            var n = await ReadJsonBody(c);                                   // ungültiges JSON -> 400 statt 500
             store.Played(n?["id"]?.ToString(), n?["type"]?.ToString(), n?["title"]?.ToString());
             return Results.Json(new { ok = true });
         });
 
-        // CORS-Proxy für Webseiten-URIs im Player (#16). Nur http(s), Antwort <= 3 MB.
+        // CORS-Proxy für Webseiten-URIs im Player. Nur http(s), Antwort <= 3 MB.
         var proxyHttp = new System.Net.Http.HttpClient(new HttpClientHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5 });
         proxyHttp.Timeout = TimeSpan.FromSeconds(10);
         proxyHttp.DefaultRequestHeaders.UserAgent.ParseAdd("DsServer/" + version);
@@ -173,7 +173,7 @@ internal class Program
             }
             catch
             {
-                foreach (var p in Directory.GetFiles(store.MediaDir, id + "*")) File.Delete(p);   // #5 keine Waisendatei
+                foreach (var p in Directory.GetFiles(store.MediaDir, id + "*")) File.Delete(p);   // keine Waisendatei
                 throw;
             }
         });
