@@ -49,7 +49,7 @@ internal class Program
         var app = builder.Build();
 
         var res = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>();
-        byte[] RES(string n)
+        byte[] Resource(string n)
         {
             if (res.TryGetValue(n, out var b)) return b;
             using var s = Assembly.GetExecutingAssembly().GetManifestResourceStream(n)!;
@@ -68,14 +68,14 @@ internal class Program
         });
 
         // --- statische Dateien (Player + Assets, eingebettet) ---
-        app.MapGet("/", (HttpContext c) => { c.Response.Headers.CacheControl = "no-store"; return Results.Bytes(RES("player.html"), "text/html; charset=utf-8"); });
-        app.MapGet("/player", (HttpContext c) => { c.Response.Headers.CacheControl = "no-store"; return Results.Bytes(RES("player.html"), "text/html; charset=utf-8"); });
-        app.MapGet("/lib/qrcode.js", () => Results.Bytes(RES("qrcode.min.js"), "application/javascript; charset=utf-8"));
-        app.MapGet("/lib/logo.png", () => Results.Bytes(RES("logo.png"), "image/png"));
-        app.MapGet("/icon-192.png", () => Results.Bytes(RES("icon-192.png"), "image/png"));
-        app.MapGet("/icon-512.png", () => Results.Bytes(RES("icon-512.png"), "image/png"));
-        app.MapGet("/manifest.webmanifest", () => Results.Bytes(RES("manifest.webmanifest"), "application/manifest+json"));
-        app.MapGet("/sw.js", () => Results.Bytes(RES("sw.js"), "application/javascript; charset=utf-8"));
+        app.MapGet("/", (HttpContext c) => { c.Response.Headers.CacheControl = "no-store"; return Results.Bytes(Resource("player.html"), "text/html; charset=utf-8"); });
+        app.MapGet("/player", (HttpContext c) => { c.Response.Headers.CacheControl = "no-store"; return Results.Bytes(Resource("player.html"), "text/html; charset=utf-8"); });
+        app.MapGet("/lib/qrcode.js", () => Results.Bytes(Resource("qrcode.min.js"), "application/javascript; charset=utf-8"));
+        app.MapGet("/lib/logo.png", () => Results.Bytes(Resource("logo.png"), "image/png"));
+        app.MapGet("/icon-192.png", () => Results.Bytes(Resource("icon-192.png"), "image/png"));
+        app.MapGet("/icon-512.png", () => Results.Bytes(Resource("icon-512.png"), "image/png"));
+        app.MapGet("/manifest.webmanifest", () => Results.Bytes(Resource("manifest.webmanifest"), "application/manifest+json"));
+        app.MapGet("/sw.js", () => Results.Bytes(Resource("sw.js"), "application/javascript; charset=utf-8"));
 
         // --- Medien ausliefern ---
         app.MapGet("/media/{file}", (string file) =>
@@ -140,8 +140,8 @@ internal class Program
         app.MapMethods("/api/playlist", new[] { "PUT", "POST" }, async (HttpContext c) =>
         {
             if (!Auth(c)) return Err(401, "");
-            var fo = store.SavePlaylist((await ReadJsonBody(c) as JsonObject) ?? throw new ArgumentException("items fehlt"));
-            return Results.Json(new { version = fo["version"]!.GetValue<long>() });
+            var saved = store.SavePlaylist((await ReadJsonBody(c) as JsonObject) ?? throw new ArgumentException("items fehlt"));
+            return Results.Json(new { version = saved["version"]!.GetValue<long>() });
         });
         app.MapMethods("/api/device", new[] { "PUT", "POST" }, async (HttpContext c) =>
         {
@@ -168,8 +168,7 @@ internal class Program
             {
                 await using (var fs = File.Create(target)) await c.Request.Body.CopyToAsync(fs);
                 if (new FileInfo(target).Length != len) throw new ArgumentException("Upload unvollständig");
-                var fo = await Task.Run(() => store.RegisterMedia(id, fname, ext, type));
-                return Json(fo);
+                return Json(await Task.Run(() => store.RegisterMedia(id, fname, ext, type)));
             }
             catch
             {
