@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
@@ -48,7 +49,7 @@ internal class Program
         builder.Logging.ClearProviders();                                          // keine Konsolen-Logflut
         var app = builder.Build();
 
-        var res = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>();
+        var res = new ConcurrentDictionary<string, byte[]>();
         byte[] Resource(string n)
         {
             if (res.TryGetValue(n, out var b)) return b;
@@ -111,11 +112,11 @@ internal class Program
         });
 
         // CORS-Proxy für Webseiten-URIs im Player. Nur http(s), Antwort <= 3 MB.
-        var proxyHttp = new System.Net.Http.HttpClient(new HttpClientHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5 });
+        var proxyHttp = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5 });
         proxyHttp.Timeout = TimeSpan.FromSeconds(10);
         proxyHttp.DefaultRequestHeaders.UserAgent.ParseAdd("DsServer/" + version);
         // Für andere Geräte keine Verbindung zu Adressen dieses Rechners (Loopback, 0.0.0.0, Link-Local), auch nach Umleitungen.
-        var proxyRemote = new System.Net.Http.HttpClient(new SocketsHttpHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5, ConnectCallback = async (ctx, ct) =>
+        var proxyRemote = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = true, MaxAutomaticRedirections = 5, ConnectCallback = async (ctx, ct) =>
         {
             var ips = (await Dns.GetHostAddressesAsync(ctx.DnsEndPoint.Host, ct)).Select(a => a.IsIPv4MappedToIPv6 ? a.MapToIPv4() : a).ToArray();
             if (ips.Any(a => IPAddress.IsLoopback(a) || a.IsIPv6LinkLocal || a.Equals(IPAddress.IPv6Any) || a.GetAddressBytes() is [0, _, _, _] or [169, 254, _, _]))
@@ -128,7 +129,7 @@ internal class Program
         app.MapGet("/api/local/proxy", async (HttpContext c, string? url) =>
         {
             if (url == null || !(url.StartsWith("http://") || url.StartsWith("https://"))) throw new ArgumentException("Nur http(s)-Adressen erlaubt");
-            using var resp = await (IsLocalDevice(c) ? proxyHttp : proxyRemote).GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+            using var resp = await (IsLocalDevice(c) ? proxyHttp : proxyRemote).GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
             using var src = await resp.Content.ReadAsStreamAsync();
             var ms = new MemoryStream(); var buf = new byte[16384]; int r;
             while ((r = await src.ReadAsync(buf)) > 0) { ms.Write(buf, 0, r); if (ms.Length > 3_000_000) throw new ArgumentException("Antwort zu groß"); }
