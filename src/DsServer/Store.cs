@@ -21,7 +21,7 @@ public class Store
     /// Field initializers run before the constructor body, so _lock already exists when SaveCfg is
     /// called here.
     /// </summary>
-    public Store(string root, string name)
+    public Store(string root, string? name)
     {
         Root = root;
         MediaDir = Path.Combine(root, "media");
@@ -224,7 +224,7 @@ public class Store
 
     /// <summary>Anzeige eines Eintrags festhalten. Feldtrenner ';' ersetzen, damit die
     /// CSV auch bei Titeln mit Semikolon stimmig bleibt.</summary>
-    public void Played(string id, string type, string title)
+    public void Played(string? id, string? type, string? title)
     {
         // Zeilenumbrüche wären in der CSV nicht quotiert → Fehlformatierung.
         string Clean(string? s) => (s ?? "").Replace(';', ',').Replace('\n', ' ').Replace('\r', ' ') is var r && r.Length > 200 ? r[..200] : r;
