@@ -69,7 +69,7 @@ public class ServerTests : IClassFixture<Server>
         "trailer<</Root 1 0 R>>\n%%EOF\n");
 
     [Fact]
-    public async Task Job01_Start_BannerHelpAndPortTaken()
+    public async Task Start_BannerHelpAndPortTaken()
     {
         foreach (var s in new[] { "1.3", $"Port {_s.Port}", _s.Key, "Foyer", _s.Data }) Assert.True(_s.Printed(s), s);
         await Server.Run("--help");
@@ -79,7 +79,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job03_ReadApi()
+    public async Task ReadApi()
     {
         var st = await Json("GET", "/api/status");
         Assert.Equal("1.3", st["version"]!.ToString());
@@ -91,7 +91,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job04_MediaDelivery_TypeRangeAndMissing()
+    public async Task MediaDelivery_TypeRangeAndMissing()
     {
         var m = await Upload("bild.png", Encoding.ASCII.GetBytes("0123456789"));
         var req = new HttpRequestMessage(HttpMethod.Get, $"/media/{m["id"]}.png");
@@ -104,7 +104,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job05_DeviceInfo()
+    public async Task DeviceInfo()
     {
         var i = await Json("GET", "/api/local/info");
         Assert.Equal(_s.Key, i["key"]!.ToString());
@@ -112,7 +112,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job06_PlayReport()
+    public async Task PlayReport()
     {
         await Json("POST", "/api/local/played", """{"id":"a1","type":"image","title":"Bild"}""");
         Assert.Equal("a1", (await Json("GET", "/api/status"))["current"]!["id"]!.ToString());
@@ -120,7 +120,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job07_Proxy()
+    public async Task Proxy()
     {
         var r = await Send("GET", "/api/local/proxy?url=" + Uri.EscapeDataString($"http://127.0.0.1:{_s.Port}/api/status"));
         Assert.Equal(HttpStatusCode.OK, r.StatusCode);
@@ -143,7 +143,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job08_PlaylistSave_NewHigherVersion()
+    public async Task PlaylistSave_NewHigherVersion()
     {
         long v1 = (await Json("PUT", "/api/playlist", """{"items":[]}"""))["version"]!.GetValue<long>();
         Thread.Sleep(5);
@@ -154,7 +154,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job09_Rename_CutTo60()
+    public async Task Rename_CutTo60()
     {
         var name = new string('x', 70);
         Assert.Equal(name[..60], (await Json("PUT", "/api/device", $$"""{"name":"{{name}}"}"""))["name"]!.ToString());
@@ -164,7 +164,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job10_MediaUpload_PdfRenderedAndUnsupportedType()
+    public async Task MediaUpload_PdfRenderedAndUnsupportedType()
     {
         var m = await Upload("plan.pdf", TwoPagePdf);
         Assert.Equal(2, m["pages"]!.GetValue<int>());
@@ -175,7 +175,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job11_MediaDelete_RemovesPageImages()
+    public async Task MediaDelete_RemovesPageImages()
     {
         var id = (await Upload("plan.pdf", TwoPagePdf))["id"]!.ToString();
         int Files() => Directory.GetFiles(Path.Combine(_s.Data, "media"), id + "*").Length;
@@ -186,7 +186,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job12_Settings_Rotation()
+    public async Task Settings_Rotation()
     {
         await Json("PUT", "/api/settings", """{"rotation":45}""", HttpStatusCode.BadRequest);
         Assert.Equal(90, (await Json("POST", "/api/settings", """{"rotation":90}"""))["rotation"]!.GetValue<int>());
@@ -195,7 +195,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job13_Alert()
+    public async Task Alert()
     {
         await Json("PUT", "/api/alert", """{"text":"Hallo","minutes":0}""", HttpStatusCode.BadRequest);
         await Json("POST", "/api/alert", """{"text":"Hallo","minutes":5,"mode":"band","size":4}""");
@@ -213,14 +213,14 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job14_Reload()
+    public async Task Reload()
     {
         var token = (await Json("POST", "/api/reload"))["reload"]!.GetValue<long>();
         Assert.Equal(token, (await Json("GET", "/api/display"))["reload"]!.GetValue<long>());
     }
 
     [Fact]
-    public async Task Job15_Playlog()
+    public async Task Playlog()
     {
         var r = await Send("GET", "/api/playlog");
         Assert.Equal("text/csv", r.Content.Headers.ContentType!.MediaType);
@@ -242,7 +242,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job16_Discovery()
+    public async Task Discovery()
     {
         using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         await udp.SendAsync(Encoding.UTF8.GetBytes("DS_DISCOVER"), new IPEndPoint(IPAddress.Loopback, 8081));
@@ -253,7 +253,7 @@ public class ServerTests : IClassFixture<Server>
     }
 
     [Fact]
-    public async Task Job17_Errors()
+    public async Task Errors()
     {
         Assert.NotNull((await Json("PUT", "/api/playlist", """{"items":[]}""", HttpStatusCode.Unauthorized, key: "0"))["error"]);
         Assert.NotNull((await Json("PUT", "/api/playlist", """{"items":""", HttpStatusCode.BadRequest))["error"]);
